@@ -374,6 +374,25 @@ namespace ValheimWeaponContourMod
             UpdateSettings(true);
         }
 
+        private Renderer DuplicateRendererComponent(GameObject target)
+        {
+            // The copy shows the base renderer's own mesh: a skinned mesh with the same bones, or
+            // a plain mesh through a MeshFilter of its own.
+            SkinnedMeshRenderer skinned = _baseRenderer as SkinnedMeshRenderer;
+            if (skinned != null)
+            {
+                SkinnedMeshRenderer skinnedCopy = target.AddComponent(typeof(SkinnedMeshRenderer)) as SkinnedMeshRenderer;
+                skinnedCopy.sharedMesh = skinned.sharedMesh;
+                skinnedCopy.bones = skinned.bones;
+                return skinnedCopy;
+            }
+
+            MeshFilter baseFilter = GetComponent(typeof(MeshFilter)) as MeshFilter;
+            MeshFilter filter = target.AddComponent(typeof(MeshFilter)) as MeshFilter;
+            if (baseFilter != null) filter.sharedMesh = baseFilter.sharedMesh;
+            return target.AddComponent(typeof(MeshRenderer)) as Renderer;
+        }
+
         private Material SetupMaterial(Material originalMat, Renderer renderer)
         {
             // Working on a copy leaves the weapon's shared material untouched.

@@ -597,6 +597,44 @@ namespace ValheimWeaponContourMod
             }
         }
 
+        private void CreateOutlineMesh()
+        {
+            // The outline is a child copy of the base renderer at the local origin, so the scale
+            // set in Update grows it around this object. Without a base renderer there is nothing
+            // to copy.
+            if (_baseRenderer == null) return;
+
+            _outlineObject = new GameObject("NeonOutline");
+            _outlineObject.transform.SetParent(transform, false);
+
+            Renderer outlineRenderer;
+            SkinnedMeshRenderer skinned = _baseRenderer as SkinnedMeshRenderer;
+            if (skinned != null)
+            {
+                SkinnedMeshRenderer skinnedCopy = _outlineObject.AddComponent(typeof(SkinnedMeshRenderer)) as SkinnedMeshRenderer;
+                skinnedCopy.sharedMesh = skinned.sharedMesh;
+                skinnedCopy.bones = skinned.bones;
+                outlineRenderer = skinnedCopy;
+            }
+            else
+            {
+                MeshFilter baseFilter = GetComponent(typeof(MeshFilter)) as MeshFilter;
+                MeshFilter filter = _outlineObject.AddComponent(typeof(MeshFilter)) as MeshFilter;
+                if (baseFilter != null) filter.sharedMesh = baseFilter.sharedMesh;
+                outlineRenderer = _outlineObject.AddComponent(typeof(MeshRenderer)) as Renderer;
+            }
+
+            // One copy of the base material fills every slot, so the weapon's own material is
+            // never tinted.
+            if (_baseRenderer.sharedMaterial != null)
+            {
+                _outlineMaterial = new Material(_baseRenderer.sharedMaterial);
+                Material[] mats = new Material[_baseRenderer.sharedMaterials.Length];
+                for (int i = 0; i < mats.Length; i++) mats[i] = _outlineMaterial;
+                outlineRenderer.sharedMaterials = mats;
+            }
+        }
+
         private void FindActualVisualRenderer()
         {
             if (_isStaticPrefab || _cachedOwner == null) return;
