@@ -41,7 +41,19 @@ public abstract class PluginTest : IDisposable
 
     protected static Material MaterialOf(GameObject copy) => (copy.GetComponent(typeof(Renderer)) as Renderer).sharedMaterial;
 
-    public void Dispose()
+    protected static Color ColourOf(GameObject copy, string property = "_Color") => MaterialOf(copy).GetColor(Shader.PropertyToID(property));
+
+    // The item's own renderer: the first one under it, as World makes it.
+    protected static Renderer RendererOf(GameObject item) => item.GetComponentsInChildren(typeof(Renderer), true)[0] as Renderer;
+
+    protected static void SetQuality(GameObject drop, int quality) => (drop.GetComponent(typeof(ItemDrop)) as ItemDrop).m_itemData.m_quality = quality;
+
+    protected static void AssertColour(Color expected, Color actual)
+    {
+        Assert.Equal(new[] { expected.r, expected.g, expected.b, expected.a }, new[] { actual.r, actual.g, actual.b, actual.a }, (x, y) => Math.Abs(x - y) < 0.001f);
+    }
+
+    public virtual void Dispose()
     {
         world.Dispose();
         Directory.SetCurrentDirectory(Path.GetTempPath());
