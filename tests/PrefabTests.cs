@@ -5,14 +5,18 @@ using Xunit;
 using ItemType = ItemDrop.ItemData.ItemType;
 using SkillType = Skills.SkillType;
 
-public class PrefabTests : PluginTest
+// Shared by both plugins' tests: each project names the outline copies that its plugin makes.
+public partial class PrefabTests : PluginTest
 {
     [Fact]
     public void SceneAwakeGivesEveryWeaponRendererOneControllerAndSkipsTheRest()
     {
         GameObject sword = world.Item("SwordIron", ItemType.OneHandedWeapon, SkillType.Swords, 5);
         world.AddMesh(sword, "sheath", typeof(SkinnedMeshRenderer)).gameObject.SetActive(false);
-        world.AddMesh(sword, "NeonOutline", typeof(MeshRenderer));
+        foreach (string copy in OutlineCopies)
+        {
+            world.AddMesh(sword, copy, typeof(MeshRenderer));
+        }
         world.AddMesh(sword, "GlowParticles", typeof(MeshRenderer));
         GameObject[] skipped =
         {
@@ -36,6 +40,36 @@ public class PrefabTests : PluginTest
         Assert.Equal(new[] { "SwordIron_mesh", "sheath" }, controllers.Select(c => c.name));
         Assert.All(controllers, c => Assert.Equal("Одноручные мечи", (c as WeaponOutlineController).WeaponCategory));
         Assert.All(skipped, p => Assert.Empty(p.GetComponentsInChildren(typeof(WeaponOutlineController), true)));
+    }
+
+    [Fact]
+    public void OutlineCopiesShowTheirRenderersMeshAndBones()
+    {
+        GameObject prefab = world.Item("SwordIron", ItemType.OneHandedWeapon, SkillType.Swords, 6);
+        (world.AddMesh(prefab, "cloth", typeof(SkinnedMeshRenderer)) as SkinnedMeshRenderer).bones = new[] { prefab.transform };
+        world.StartGame(prefab);
+        GameObject drop = world.Spawn(prefab);
+        world.Frames(1);
+
+        Component[] controllers = drop.GetComponentsInChildren(typeof(WeaponOutlineController), true);
+        Assert.Equal(2, controllers.Length);
+        foreach (Component controller in controllers)
+        {
+            foreach (string name in OutlineCopies)
+            {
+                Component copy = controller.GetComponentsInChildren(typeof(Transform), true).First(t => t.name == name);
+                if (controller.GetComponent(typeof(Renderer)) is SkinnedMeshRenderer skinned)
+                {
+                    var skinnedCopy = copy.GetComponent(typeof(SkinnedMeshRenderer)) as SkinnedMeshRenderer;
+                    Assert.Same(skinned.sharedMesh, skinnedCopy.sharedMesh);
+                    Assert.Equal(new[] { drop.transform }, skinnedCopy.bones);
+                }
+                else
+                {
+                    Assert.Same((controller.GetComponent(typeof(MeshFilter)) as MeshFilter).sharedMesh, (copy.GetComponent(typeof(MeshFilter)) as MeshFilter).sharedMesh);
+                }
+            }
+        }
     }
 
     [Fact]

@@ -1,0 +1,4 @@
+public partial class PrefabTests
+{
+    private static readonly string[] OutlineCopies = { "NeonOutline" };
+}
