@@ -329,6 +329,7 @@ namespace ValheimWeaponContourMod
         private float _lastHIntensity = -1f;
         private float _lastBAlpha = -1f;
         private float _lastHAlpha = -1f;
+        private string _lastColors;
 
         private void Awake()
         {
@@ -493,6 +494,7 @@ namespace ValheimWeaponContourMod
             }
 
             Vector3 offsetVector = new Vector3(oX, oY, oZ);
+            string colors = string.Join("|", colL5to7, colL8, colL9, colL10, colL11to13, colL14to16, colL17to18, colL19to20, colL25plus);
 
             // Проверяем, изменились ли какие-либо параметры, чтобы не применять их повторно
             if (!forceUpdate && _lastColorQuality == _cachedQuality && 
@@ -503,7 +505,8 @@ namespace ValheimWeaponContourMod
                 Mathf.Abs(_lastHIntensity - intensityRight) < 0.001f &&
                 Mathf.Abs(_lastBAlpha - alphaLeft) < 0.001f &&
                 Mathf.Abs(_lastHAlpha - alphaRight) < 0.001f &&
-                _lastOffset == offsetVector)
+                _lastOffset == offsetVector &&
+                _lastColors == colors)
             {
                 return;
             }
@@ -584,6 +587,7 @@ namespace ValheimWeaponContourMod
             _lastHIntensity = intensityRight;
             _lastBAlpha = alphaLeft;
             _lastHAlpha = alphaRight;
+            _lastColors = colors;
         }
 
         private void Update()
