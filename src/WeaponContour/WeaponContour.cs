@@ -276,20 +276,14 @@ namespace ValheimWeaponContourMod
         public object ColorLvl9;
         public object ColorLvl10;
         public object ColorLvl11to13;
-        public object objectColorLvl14to16;
-        public object ColorLvl14to16 { get => objectColorLvl14to16; set => objectColorLvl14to16 = value; }
+        public object ColorLvl14to16;
         public object ColorLvl17to18;
         public object ColorLvl19to20;
         public object ColorLvl25Plus;
 
         public object BladeIntensity;
         public object BladeAlpha;
-        public object HiltIntensity 
-        { 
-            get => hiltIntensityObj; 
-            set => hiltIntensityObj = value; 
-        }
-        public object hiltIntensityObj;
+        public object HiltIntensity;
         public object HiltAlpha;
     }
 
