@@ -29,8 +29,8 @@ namespace ValheimWeaponContourMod
             foreach (string category in WeaponCategories)
             {
                 // Categories without a case below, such as Кулаки, keep these starting values.
-                float defaultAlphaLeft = 0.7f;
-                float defaultIntensityLeft = 2.0f;
+                float defaultBladeAlpha = 0.7f;
+                float defaultBladeIntensity = 2.0f;
                 float defaultBladeScale = 1.01f;
                 float defaultHiltAlpha = 0.5f;
                 float defaultHiltIntensity = 1.5f;
@@ -44,49 +44,49 @@ namespace ValheimWeaponContourMod
                 switch (category)
                 {
                     case "Топоры":
-                        defaultAlphaLeft = 0.5f; defaultIntensityLeft = 10f; defaultBladeScale = 1.001f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.003f;
+                        defaultBladeAlpha = 0.5f; defaultBladeIntensity = 10f; defaultBladeScale = 1.001f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.003f;
                         defaultOffsetX = -0.01f; defaultOffsetY = -0.01f; defaultOffsetZ = 0f;
                         break;
                     case "Двуручные топоры":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 10f; defaultBladeScale = 0.9991f; defaultHiltAlpha = 0.9f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.008f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 10f; defaultBladeScale = 0.9991f; defaultHiltAlpha = 0.9f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.008f;
                         break;
                     case "Дубины":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 15f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.02f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 15f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.02f;
                         break;
                     case "Двуручные дубины":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 2.0f; defaultBladeScale = 1.012f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.01f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 2.0f; defaultBladeScale = 1.012f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.01f;
                         defaultOffsetY = -0.0255f;
                         break;
                     case "Одноручные мечи":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 2.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.02f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 2.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.02f;
                         break;
                     case "Двуручные мечи":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 10f; defaultBladeScale = 1.0f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.015f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 10f; defaultBladeScale = 1.0f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.015f;
                         break;
                     case "Копья":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 1.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 5.0f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 1.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 5.0f; defaultHiltScale = 1.0f;
                         break;
                     case "Древковое":
-                        defaultAlphaLeft = 0.5f; defaultIntensityLeft = 3.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.7f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.5f; defaultBladeIntensity = 3.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.7f; defaultHiltIntensity = 1.4f; defaultHiltScale = 1.0f;
                         break;
                     case "Ножи":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 5f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.02f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 5f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.02f;
                         defaultOffsetY = -0.001f;
                         break;
                     case "Двуручные ножи":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 1.0f; defaultBladeScale = 1.015f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 5.0f; defaultHiltScale = 1.015f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 1.0f; defaultBladeScale = 1.015f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 5.0f; defaultHiltScale = 1.015f;
                         break;
                     case "Луки":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 2.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 2.0f; defaultBladeScale = 1.01f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.0f;
                         break;
                     case "Арбалеты":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 0.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 0.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 2.0f; defaultHiltScale = 1.0f;
                         break;
                     case "Магия":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 2.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 2.0f; defaultBladeScale = 1.02f; defaultHiltAlpha = 0.5f; defaultHiltIntensity = 1.0f; defaultHiltScale = 1.0f;
                         break;
                     case "Двуручные кулаки":
-                        defaultAlphaLeft = 0.7f; defaultIntensityLeft = 2.0f; defaultBladeScale = 1.015f; defaultHiltAlpha = 0.0f; defaultHiltIntensity = 2f; defaultHiltScale = 1.0f;
+                        defaultBladeAlpha = 0.7f; defaultBladeIntensity = 2.0f; defaultBladeScale = 1.015f; defaultHiltAlpha = 0.0f; defaultHiltIntensity = 2f; defaultHiltScale = 1.0f;
                         break;
                 }
 
@@ -112,8 +112,8 @@ namespace ValheimWeaponContourMod
                     ColorLvl19to20 = Config.Bind(category, "Color_Level_19_to_20", "#E51F38", "Цвет контура для уровней 19-20 [Красный] (HEX)."),
                     ColorLvl25Plus = Config.Bind(category, "Color_Level_25_Plus", "#FFFFFF", "Цвет контура для уровней 25 и выше [Белый] (HEX)."),
 
-                    BladeIntensity = Config.Bind(category, "Blade_Intensity", defaultIntensityLeft, "Ярость свечения ЛЕЗВИЯ/ВЕРХУШКИ."),
-                    BladeAlpha = Config.Bind(category, "Blade_Alpha", defaultAlphaLeft, "Прозрачность контура ЛЕЗВИЯ (0.0 - 1.0)."),
+                    BladeIntensity = Config.Bind(category, "Blade_Intensity", defaultBladeIntensity, "Ярость свечения ЛЕЗВИЯ/ВЕРХУШКИ."),
+                    BladeAlpha = Config.Bind(category, "Blade_Alpha", defaultBladeAlpha, "Прозрачность контура ЛЕЗВИЯ (0.0 - 1.0)."),
                     HiltIntensity = Config.Bind(category, "Hilt_Intensity", defaultHiltIntensity, "Ярость свечения РУКОЯТИ/ГАРДЫ."),
                     HiltAlpha = Config.Bind(category, "Hilt_Alpha", defaultHiltAlpha, "Прозрачность контура РУКОЯТИ (0.0 - 1.0)."),
                 };
@@ -445,10 +445,10 @@ namespace ValheimWeaponContourMod
             float bScale = 1.02f;
             float hScale = 1.02f;
             float oX = 0f, oY = 0f, oZ = 0f;
-            float intensityLeft = 2.0f;
-            float intensityRight = 1.5f;
-            float alphaLeft = 0.7f;
-            float alphaRight = 0.5f;
+            float bladeIntensity = 2.0f;
+            float hiltIntensity = 1.5f;
+            float bladeAlpha = 0.7f;
+            float hiltAlpha = 0.5f;
             float threshold = 0.22f;
 
             string colL5to7 = "#4B0082";
@@ -481,10 +481,10 @@ namespace ValheimWeaponContourMod
                 colL19to20 = GetConfigString(config.ColorLvl19to20);
                 colL25plus = GetConfigString(config.ColorLvl25Plus);
 
-                intensityLeft = GetConfigFloat(config.BladeIntensity);
-                alphaLeft = GetConfigFloat(config.BladeAlpha);
-                intensityRight = GetConfigFloat(config.HiltIntensity);
-                alphaRight = GetConfigFloat(config.HiltAlpha);
+                bladeIntensity = GetConfigFloat(config.BladeIntensity);
+                bladeAlpha = GetConfigFloat(config.BladeAlpha);
+                hiltIntensity = GetConfigFloat(config.HiltIntensity);
+                hiltAlpha = GetConfigFloat(config.HiltAlpha);
             }
 
             Vector3 offsetVector = new Vector3(oX, oY, oZ);
@@ -495,10 +495,10 @@ namespace ValheimWeaponContourMod
                 Mathf.Abs(_lastBScale - bScale) < 0.001f && 
                 Mathf.Abs(_lastHScale - hScale) < 0.001f &&
                 Mathf.Abs(_lastThreshold - threshold) < 0.001f &&
-                Mathf.Abs(_lastBIntensity - intensityLeft) < 0.001f &&
-                Mathf.Abs(_lastHIntensity - intensityRight) < 0.001f &&
-                Mathf.Abs(_lastBAlpha - alphaLeft) < 0.001f &&
-                Mathf.Abs(_lastHAlpha - alphaRight) < 0.001f &&
+                Mathf.Abs(_lastBIntensity - bladeIntensity) < 0.001f &&
+                Mathf.Abs(_lastHIntensity - hiltIntensity) < 0.001f &&
+                Mathf.Abs(_lastBAlpha - bladeAlpha) < 0.001f &&
+                Mathf.Abs(_lastHAlpha - hiltAlpha) < 0.001f &&
                 _lastOffset == offsetVector &&
                 _lastColors == colors)
             {
@@ -540,35 +540,35 @@ namespace ValheimWeaponContourMod
                 baseColor = Color.cyan;
 
             // Расчет цвета для лезвия/верхушки
-            Color colorLeft = baseColor;
+            Color bladeColor = baseColor;
             // Intensity multiplies RGB and may push it past 1 for the glow, while alpha is
             // replaced, not scaled. For example, red 0.5 with intensity 10 becomes 5.0. An
             // intensity of 0 gives a black copy at the configured alpha.
-            colorLeft.r *= intensityLeft;
-            colorLeft.g *= intensityLeft;
-            colorLeft.b *= intensityLeft;
-            colorLeft.a = alphaLeft;
+            bladeColor.r *= bladeIntensity;
+            bladeColor.g *= bladeIntensity;
+            bladeColor.b *= bladeIntensity;
+            bladeColor.a = bladeAlpha;
 
             if (_bladeMaterial != null)
             {
-                if (_bladeMaterial.HasProperty(ColorPropID)) _bladeMaterial.SetColor(ColorPropID, colorLeft);
-                if (_bladeMaterial.HasProperty(MainColorPropID)) _bladeMaterial.SetColor(MainColorPropID, colorLeft);
+                if (_bladeMaterial.HasProperty(ColorPropID)) _bladeMaterial.SetColor(ColorPropID, bladeColor);
+                if (_bladeMaterial.HasProperty(MainColorPropID)) _bladeMaterial.SetColor(MainColorPropID, bladeColor);
                 // The blade copy gets 0 and the threshold in the last two slots, and the hilt copy
                 // gets the threshold and 1, so both copies split at the same fraction of length.
                 _bladeMaterial.SetVector("_TexToTexSpace", new Vector4(1f, 1f, 0f, threshold));
             }
 
             // Расчет цвета для рукояти/гарды
-            Color colorRight = baseColor;
-            colorRight.r *= intensityRight;
-            colorRight.g *= intensityRight;
-            colorRight.b *= intensityRight;
-            colorRight.a = alphaRight;
+            Color hiltColor = baseColor;
+            hiltColor.r *= hiltIntensity;
+            hiltColor.g *= hiltIntensity;
+            hiltColor.b *= hiltIntensity;
+            hiltColor.a = hiltAlpha;
 
             if (_hiltMaterial != null)
             {
-                if (_hiltMaterial.HasProperty(ColorPropID)) _hiltMaterial.SetColor(ColorPropID, colorRight);
-                if (_hiltMaterial.HasProperty(MainColorPropID)) _hiltMaterial.SetColor(MainColorPropID, colorRight);
+                if (_hiltMaterial.HasProperty(ColorPropID)) _hiltMaterial.SetColor(ColorPropID, hiltColor);
+                if (_hiltMaterial.HasProperty(MainColorPropID)) _hiltMaterial.SetColor(MainColorPropID, hiltColor);
                 _hiltMaterial.SetVector("_TexToTexSpace", new Vector4(1f, 1f, threshold, 1f));
             }
 
@@ -577,10 +577,10 @@ namespace ValheimWeaponContourMod
             _lastOffset = offsetVector;
             _lastThreshold = threshold;
             _lastColorQuality = _cachedQuality;
-            _lastBIntensity = intensityLeft;
-            _lastHIntensity = intensityRight;
-            _lastBAlpha = alphaLeft;
-            _lastHAlpha = alphaRight;
+            _lastBIntensity = bladeIntensity;
+            _lastHIntensity = hiltIntensity;
+            _lastBAlpha = bladeAlpha;
+            _lastHAlpha = hiltAlpha;
             _lastColors = colors;
         }
 
