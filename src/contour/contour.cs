@@ -176,7 +176,7 @@ namespace ValheimWeaponContourMod
             {
                 // Registered on every game start so clients can receive the sync message sent from
                 // OnNewConnection.
-                ZRoutedRpc.instance.Register<string>("RPC_WeaponContour_SyncString", new Action<long, string>(WeaponContourPlugin.RPC_WeaponContour_SyncString));
+                ZRoutedRpc.instance.Register<string>("RPC_WeaponContour_SyncString", RPC_WeaponContour_SyncString);
             }
         }
 
@@ -212,10 +212,10 @@ namespace ValheimWeaponContourMod
                     allConfigsBuilder.Add(data);
                 }
 
-                string finalSyncMessage = string.Join("|", allConfigsBuilder.ToArray());
+                string finalSyncMessage = string.Join("|", allConfigsBuilder);
                 // Sent only to the newly connected peer, so config changes on the server reach a
                 // client only when it reconnects.
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "RPC_WeaponContour_SyncString", new object[] { finalSyncMessage });
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "RPC_WeaponContour_SyncString", finalSyncMessage);
                 UnityEngine.Debug.Log("[WeaponContourMod] Сетевой пакет авторитарных настроек отправлен клиенту: " + peer.m_playerName);
             }
         }
@@ -675,7 +675,7 @@ namespace ValheimWeaponContourMod
 
             if (_cachedOwner != null)
             {
-                if (_cachedOwner.IsPlayer() && (_cachedOwner as Player) == Player.m_localPlayer)
+                if (_cachedOwner.IsPlayer() && _cachedOwner == Player.m_localPlayer)
                 {
                     ItemDrop.ItemData currentWeapon = _cachedOwner.GetCurrentWeapon();
                     string rootName = root != null ? root.name : "";
